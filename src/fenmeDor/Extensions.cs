@@ -7,6 +7,13 @@ using System.Net.Security;
 
 namespace fenmeDor
 {
+    [Flags]
+    public enum SecurityProtocolType
+    {
+        Tls11 = 768,
+        Tls12 = 3072
+    }
+
     public static class Extensions
     {
         private static CultureInfo mainCultureInfo = null;

@@ -22,6 +22,40 @@ namespace fenmeDor
         }
     }
 
+    public delegate void WebClientRequestHandler(object sender, WebClientRequestEventArgs data);
+
+    public enum HttpVerb
+    {
+        GET,
+        POST,
+        PUT,
+        DELETE
+    }
+
+    public interface IWebClient
+    {
+        string GET(string objectOrEndpoint,
+                    UriQueryParams parameters = null,
+                    DateTime? ifModifiedSince = null,
+                    int? xDepth = null,
+                    int? xLimit = null,
+                    string outputFileName = null);
+
+        string POST(string objectOrEndpoint,
+            UriQueryParams parameters = null,
+            string postData = null,
+            string contentType = null,
+            string outputFileName = null);
+
+        string PUT(
+            string objectOrEndpoint,
+            UriQueryParams parameters = null,
+            string postData = null,
+            string contentType = null);
+
+        string DELETE(string objectOrEndpoint, UriQueryParams parameters = null);
+    }
+
     public static class HttpWebClientExtentions
     {
         public static string GetHeaders(this HttpWebRequest request)
