@@ -18,12 +18,17 @@ namespace RestClient.Tests
             return result;
         }
 
-        private JToken Request(string method, string path, JObject request = null)
+        private string Input(string method, string path, JObject request = null)
         {
             request = request ?? new JObject();
             request["method"] = method;
             request["uri"] = _server.Url + path;
-            JObject output = JObject.Parse((string)Execute(new JObject { ["action"] = "RequestExecute", ["request"] = request }.ToString()));
+            return new JObject { ["action"] = "RequestExecute", ["request"] = request }.ToString();
+        }
+
+        private JToken Request(string method, string path, JObject request = null)
+        {
+            JObject output = JObject.Parse((string)Execute(Input(method, path, request)));
 
             Assert.Equal("RestClientLib", (string)output["source"]);
             Assert.Equal("RequestExecute", (string)output["action"]);
@@ -90,8 +95,7 @@ namespace RestClient.Tests
         {
             Assert.Equal("no input data", Execute(null));
             Assert.Equal("action [Other] not supported", Execute("{\"action\":\"Other\"}"));
-            Assert.Equal("The remote server returned an error: (500) Internal Server Error.",
-                Execute(new JObject { ["action"] = "RequestExecute", ["request"] = new JObject { ["method"] = "GET", ["uri"] = _server.Url + "error" } }.ToString()));
+            Assert.Equal("The remote server returned an error: (500) Internal Server Error.", Execute(Input("GET", "error")));
         }
     }
 }
