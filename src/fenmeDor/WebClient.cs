@@ -421,8 +421,6 @@ namespace fenmeDor
             _lastResponse.Reset();
             try
             {
-                if (request.Method != HttpVerb.PUT.ToString() && request.Method != HttpVerb.POST.ToString())
-                    DoInitCustomHeaders(this, new WebClientRequestEventArgs(request));
                 DoBeforeRequest(this, new WebClientRequestEventArgs(request));
 
                 using (WebResponse resp = request.GetResponse())
@@ -437,7 +435,7 @@ namespace fenmeDor
                         _lastResponse.characterSet = ((HttpWebResponse)resp).CharacterSet;
                         _lastResponse.contentEncoding = ((HttpWebResponse)resp).ContentEncoding;
                         _lastResponse.status = (int)((HttpWebResponse)resp).StatusCode;
-                        if (_lastResponse.status != 200)
+                        if (_lastResponse.status < 200 || _lastResponse.status > 299)
                             throw new ApplicationException(string.Format("Request failed. Received HTTP {0}", LastStatus));
                     }
 

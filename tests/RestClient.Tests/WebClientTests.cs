@@ -26,6 +26,7 @@ namespace RestClient.Tests
             client.Accept = "application/json";
             string method = null;
             client.OnBeforeRequest += (sender, data) => method = data.Method;
+            client.OnInitCustomHeaders += (sender, data) => data.Request.Headers.Add("X-Custom", "1");
 
             JObject echo = JObject.Parse(client.GET("items", new UriQueryParams { { "name", "a b" }, { "count", 2 } }, xDepth: 3));
 
@@ -33,6 +34,7 @@ namespace RestClient.Tests
             Assert.Equal("/items?name=a+b&count=2", (string)echo["path"]);
             Assert.Equal("500", (string)echo["headers"]["X-Limit"]);
             Assert.Equal("3", (string)echo["headers"]["X-Depth"]);
+            Assert.Equal("1", (string)echo["headers"]["X-Custom"]);
             Assert.Equal("application/json", (string)echo["headers"]["Accept"]);
             Assert.Equal(200, client.LastStatus);
             Assert.Equal(500, client.LastLimit);
@@ -47,8 +49,9 @@ namespace RestClient.Tests
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             WebClient client = Client();
 
-            JObject echo = JObject.Parse(client.POST("orders", null, "{\"id\":7}", "application/json"));
+            JObject echo = JObject.Parse(client.POST("created", null, "{\"id\":7}", "application/json"));
 
+            Assert.Equal(201, client.LastStatus);
             Assert.Equal("POST", (string)echo["method"]);
             Assert.Equal("{\"id\":7}", (string)echo["body"]);
             Assert.Equal("application/json", (string)echo["headers"]["Content-Type"]);
