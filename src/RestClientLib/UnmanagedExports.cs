@@ -268,6 +268,10 @@ namespace RestClientLib
                     {
                         oClient.DELETE(uri, parameters);
                     }
+                    else
+                    {
+                        error = "method [" + httpMethod + "] not supported";
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -95,6 +95,7 @@ namespace RestClient.Tests
         {
             Assert.Equal("no input data", Execute(null));
             Assert.Equal("action [Other] not supported", Execute("{\"action\":\"Other\"}"));
+            Assert.Equal("method [PATCH] not supported", Execute(Input("PATCH", "items")));
             Assert.Equal("The remote server returned an error: (500) Internal Server Error.", Execute(Input("GET", "error")));
         }
     }
