@@ -67,12 +67,12 @@ namespace fenmeDor
 
         public static string ReadToEnd_str(this Stream stream)
         {
-            using (MemoryStream stream2 = new MemoryStream())
+            using (MemoryStream memoryStream = new MemoryStream())
             {
 
-                stream.CopyTo(stream2);
-                stream2.Position = 0;
-                using (StreamReader streamReader = new StreamReader(stream2))
+                stream.CopyTo(memoryStream);
+                memoryStream.Position = 0;
+                using (StreamReader streamReader = new StreamReader(memoryStream))
                 {
                     return streamReader.ReadToEnd();
                 }

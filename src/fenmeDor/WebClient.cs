@@ -344,7 +344,7 @@ namespace fenmeDor
             WebRequest request;
             if (uri.IsFile)
             {
-                request = (FileWebRequest)WebRequest.Create(uri);
+                request = WebRequest.Create(uri);
             }
             else
             {
