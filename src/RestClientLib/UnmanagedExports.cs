@@ -21,11 +21,11 @@ namespace RestClientLib
 
         public static void IsAction(object inputData, out object result)
         {
-            string test = string.Format("{0}", inputData);
+            string actionName = string.Format("{0}", inputData);
             string[] listOfRestClientLibActions = Enum.GetNames(typeof(RestClientLibActions));
-            foreach (string enu in listOfRestClientLibActions)
+            foreach (string supportedAction in listOfRestClientLibActions)
             {
-                if (enu == test)
+                if (supportedAction == actionName)
                 {
                     result = 1;
                     return;
@@ -33,8 +33,6 @@ namespace RestClientLib
             }
 
             result = 0;
-            return;
-
         }
         #endregion Executor
 
@@ -208,17 +206,17 @@ namespace RestClientLib
                         }
                         else
                         {
-                            JObject jsonParam2 = jToken as JObject;
-                            if (jsonParam2 != null)
+                            JObject jsonParamObject = jToken as JObject;
+                            if (jsonParamObject != null)
                             {
-                                parameters.Add(jsonParam2?.Value<string>("name"), jsonParam2?.Value<string>("value"));
+                                parameters.Add(jsonParamObject.Value<string>("name"), jsonParamObject.Value<string>("value"));
                             }
                             else
                             {
-                                JValue jsonParam3 = jToken as JValue;
-                                if (jsonParam3 != null)
+                                JValue jsonParamValue = jToken as JValue;
+                                if (jsonParamValue != null)
                                 {
-                                    parameters.Add(string.Format("{0}", jsonParam3), null);
+                                    parameters.Add(string.Format("{0}", jsonParamValue), null);
                                 }
                             }
                         }
@@ -240,10 +238,10 @@ namespace RestClientLib
                                 }
                                 else
                                 {
-                                    JObject jsonHeader2 = jToken as JObject;
-                                    if (jsonHeader2 != null)
+                                    JObject jsonHeaderObject = jToken as JObject;
+                                    if (jsonHeaderObject != null)
                                     {
-                                        ((HttpWebRequest)data.Request).SetHeadersKeyValue(jsonHeader2?.Value<string>("name"), jsonHeader2?.Value<string>("value") ?? "");
+                                        ((HttpWebRequest)data.Request).SetHeadersKeyValue(jsonHeaderObject.Value<string>("name"), jsonHeaderObject.Value<string>("value") ?? "");
                                     }
                                 }
                             }
